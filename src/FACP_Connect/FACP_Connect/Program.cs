@@ -11,8 +11,11 @@ class Program
     static void Main(string[] args)
     {
         Console.Title = "FACP Connect";
-        Console.SetWindowSize(60, 30);
-        Console.SetBufferSize(60, 30);
+        if (OperatingSystem.IsWindows())
+        {
+            Console.SetWindowSize(60, 30);
+            Console.SetBufferSize(60, 30);
+        }
 
         using var mutex = new Mutex(true, MutexName, out bool createdNew);
 

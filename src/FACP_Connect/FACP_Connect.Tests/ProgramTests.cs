@@ -33,7 +33,7 @@ public class ProgramTests : IDisposable
 
         SetPanel("");
         WaitFor(() => Alarms.All(alarm => Received().Contains(alarm + "End")));
-        Assert.All(new[] { "FIRE", "CO", "EMERGENCY", "SEVERE WEATHER", "LOCKDOWN", "SECURITY" }, name => Assert.True(Printed("Cleared " + name)));
+        WaitFor(() => new[] { "FIRE", "CO", "EMERGENCY", "SEVERE WEATHER", "LOCKDOWN", "SECURITY" }.All(name => Printed("Cleared " + name)));
     }
 
     [Theory]

@@ -60,12 +60,11 @@ namespace SharpDX.DirectInput
         public void Poll()
         {
             try { heldButtons = File.ReadAllText(file).Split((char[])null, StringSplitOptions.RemoveEmptyEntries); }
-            catch (IOException) { heldButtons = null; }
+            catch (IOException) { throw new IOException($"The joystick {file} is no longer connected."); }
         }
 
         public void GetCurrentState(ref JoystickState state)
         {
-            if (heldButtons == null) throw new IOException($"The joystick {file} is no longer connected.");
             foreach (var button in heldButtons) state.Buttons[int.Parse(button)] = true;
         }
     }

@@ -34,6 +34,7 @@ public class ProgramTests : IDisposable
         SetPanel("");
         WaitFor(() => Alarms.All(alarm => Received().Contains(alarm + "End")));
         WaitFor(() => new[] { "FIRE", "CO", "EMERGENCY", "SEVERE WEATHER", "LOCKDOWN", "SECURITY" }.All(name => Printed("Cleared " + name)));
+        Assert.All(Alarms, alarm => Assert.Equal(2, Received().Split(alarm + "Begin").Length));
     }
 
     [Theory]

@@ -77,11 +77,11 @@ class Program
 
             while (true)
             {
-                joystick.Poll();
                 var state = new JoystickState();
 
                 try
                 {
+                    joystick.Poll();
                     joystick.GetCurrentState(ref state);
                 }
                 catch (Exception ex)
@@ -98,27 +98,27 @@ class Program
                 for (int i = 0; i < state.Buttons.Length; i++)
                 {
                     // 0 - FIRE
-                    if (state.Buttons[0]) { Console.WriteLine($"Button 0 DOWN"); isFirePressed = true; byte[] data = Encoding.UTF8.GetBytes("FireAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active FIRE"); }
+                    if (state.Buttons[0] && !isFirePressed) { Console.WriteLine($"Button 0 DOWN"); isFirePressed = true; byte[] data = Encoding.UTF8.GetBytes("FireAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active FIRE"); }
                     if (!state.Buttons[0]) { if (isFirePressed) { Console.WriteLine($"Button 0 UP"); isFirePressed = false; byte[] data = Encoding.UTF8.GetBytes("FireAlarmEnd"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Cleared FIRE"); } }
 
                     // 1 - CO
-                    if (state.Buttons[1]) { Console.WriteLine($"Button 1 DOWN"); isCOPressed = true; byte[] data = Encoding.UTF8.GetBytes("COAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active CO"); }
+                    if (state.Buttons[1] && !isCOPressed) { Console.WriteLine($"Button 1 DOWN"); isCOPressed = true; byte[] data = Encoding.UTF8.GetBytes("COAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active CO"); }
                     if (!state.Buttons[1]) { if (isCOPressed) { Console.WriteLine($"Button 1 UP"); isCOPressed = false; byte[] data = Encoding.UTF8.GetBytes("COAlarmEnd"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Cleared CO"); } }
 
                     // 2 - EMERGENCY
-                    if (state.Buttons[2]) { Console.WriteLine($"Button 2 DOWN"); isEmPressed = true; byte[] data = Encoding.UTF8.GetBytes("EmergAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active EMERGENCY"); }
+                    if (state.Buttons[2] && !isEmPressed) { Console.WriteLine($"Button 2 DOWN"); isEmPressed = true; byte[] data = Encoding.UTF8.GetBytes("EmergAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active EMERGENCY"); }
                     if (!state.Buttons[2]) { if (isEmPressed) { Console.WriteLine($"Button 2 UP"); isEmPressed = false; byte[] data = Encoding.UTF8.GetBytes("EmergAlarmEnd"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Cleared EMERGENCY"); } }
 
                     // 3 - SEVERE WEATHER
-                    if (state.Buttons[3]) { Console.WriteLine($"Button 3 DOWN"); isWeaPressed = true; byte[] data = Encoding.UTF8.GetBytes("SevWrAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active SEVERE WEATHER"); }
+                    if (state.Buttons[3] && !isWeaPressed) { Console.WriteLine($"Button 3 DOWN"); isWeaPressed = true; byte[] data = Encoding.UTF8.GetBytes("SevWrAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active SEVERE WEATHER"); }
                     if (!state.Buttons[3]) { if (isWeaPressed) { Console.WriteLine($"Button 3 UP"); isWeaPressed = false; byte[] data = Encoding.UTF8.GetBytes("SevWrAlarmEnd"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Cleared SEVERE WEATHER"); } }
 
                     // 4 - LOCKDOWN
-                    if (state.Buttons[4]) { Console.WriteLine($"Button 4 DOWN"); isLDPressed = true; byte[] data = Encoding.UTF8.GetBytes("LckdwnAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active LOCKDOWN"); }
+                    if (state.Buttons[4] && !isLDPressed) { Console.WriteLine($"Button 4 DOWN"); isLDPressed = true; byte[] data = Encoding.UTF8.GetBytes("LckdwnAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active LOCKDOWN"); }
                     if (!state.Buttons[4]) { if (isLDPressed) { Console.WriteLine($"Button 4 UP"); isLDPressed = false; byte[] data = Encoding.UTF8.GetBytes("LckdwnAlarmEnd"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Cleared LOCKDOWN"); } }
 
                     // 5 - SECURITY
-                    if (state.Buttons[5]) { Console.WriteLine($"Button 5 DOWN"); isSecPressed = true; byte[] data = Encoding.UTF8.GetBytes("SecurAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active SECURITY"); }
+                    if (state.Buttons[5] && !isSecPressed) { Console.WriteLine($"Button 5 DOWN"); isSecPressed = true; byte[] data = Encoding.UTF8.GetBytes("SecurAlarmBegin"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Active SECURITY"); }
                     if (!state.Buttons[5]) { if (isSecPressed) { Console.WriteLine($"Button 5 UP"); isSecPressed = false; byte[] data = Encoding.UTF8.GetBytes("SecurAlarmEnd"); pipeClient.Write(data, 0, data.Length); pipeClient.Flush(); Console.WriteLine("Cleared SECURITY"); } }
                 }
 

@@ -47,7 +47,7 @@ class Program
             foreach (var deviceInstance in directInput.GetDevices(DeviceType.Joystick, DeviceEnumerationFlags.AttachedOnly))
             {
                 joystickGuid = deviceInstance.InstanceGuid;
-                Console.WriteLine($"JOYSTICK CONNECTED: {deviceInstance.ProductName.ToString()}");
+                Console.WriteLine($"JOYSTICK CONNECTED: {deviceInstance.ProductName}");
                 break;
             }
 
@@ -56,7 +56,7 @@ class Program
                 foreach (var deviceInstance in directInput.GetDevices(DeviceType.Gamepad, DeviceEnumerationFlags.AttachedOnly))
                 {
                     joystickGuid = deviceInstance.InstanceGuid;
-                    Console.WriteLine($"GAMEPAD CONNECTED: {deviceInstance.ProductName.ToString()}");
+                    Console.WriteLine($"GAMEPAD CONNECTED: {deviceInstance.ProductName}");
                     break;
                 }
             }
